@@ -929,7 +929,7 @@ namespace PelveVik.Utils
 						tempKey = "\"";
 						quotesSuffix = ",";
 					}
-					else if (extension == ".vbs")
+					else if (extension == ".vbs" || extension == ".js")
 					{
 						argPrefix = "/";
 						argSeparator = ":";
@@ -1096,7 +1096,7 @@ namespace PelveVik.Utils
 				if (pythonPath != "path")
 				{
 					Global.log.PrintText("GetPythonPath From Registry", false);
-					pythonPath = RegistryUtil.ReadRegwithDoubleCheck("SOFTWARE\\Python\\PythonCore", "InstallPath");
+					pythonPath = RegistryUtil.ReadRegwithDoubleCheck("SOFTWARE\\Python\\PythonCore", "InstallPath", "");
 					if (!String.IsNullOrEmpty(pythonPath))
 					{
 						Global.log.PrintText("Init :: python path is " + pythonPath, false);

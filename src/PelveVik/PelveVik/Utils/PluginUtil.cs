@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using DotNetAgent.Plugin.Utils;
 using DotNetAgent.Util;
 using PelveVik.Utils.ScriptUtils;
 using PelveVik.Interface;
