@@ -16,6 +16,7 @@ namespace PelveVik
         internal void StartMonitoring()
         {
             serviceThread = new Thread(new ThreadStart(ServiceMethod));
+            serviceThread.IsBackground = true;
             serviceThread.Start();
         }
 

@@ -80,7 +80,7 @@ static class TestAgent
         return args;
     }
 
-    // Runs the service's loops until the condition holds, then ends them
+    // Runs the service's loops until the condition holds and the round has ended, then ends them
     internal static void RunService(Func<bool> until)
     {
         DataCollection dataCollection = new DataCollection();
@@ -92,8 +92,8 @@ static class TestAgent
         {
             Thread.Sleep(200);
         }
+        Thread.Sleep(1000);
         service.Abort();
         ((Thread)typeof(DataCollection).GetField("registerThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dataCollection)).Abort();
-        Thread.Sleep(500);
     }
 }

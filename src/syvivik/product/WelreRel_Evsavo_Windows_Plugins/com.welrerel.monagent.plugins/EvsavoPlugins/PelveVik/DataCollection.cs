@@ -31,6 +31,7 @@ namespace PelveVik
             Global.pluginFiles = GetListOfPluginFiles();
             Global.pluginReg = new ArrayList();
             this.registerThread = new Thread(new ThreadStart(RegisterPlugin));
+            registerThread.IsBackground = true;
             registerThread.Start();
             List<ManualResetEvent> manualevents = new List<ManualResetEvent>();
 
@@ -269,6 +270,7 @@ namespace PelveVik
                                         }
                                         String json = JSONFormatter.Instance.ToJSON(Global.pluginReg);
                                         Global.log.PrintDebugHeader(json, true);
+                                        File.WriteAllText(Global.pluginRegPath, json, new System.Text.UnicodeEncoding(false, false));
                                         Global.pluginReg.Clear();
                                     }
                                     catch (Exception e)
@@ -819,7 +821,7 @@ namespace PelveVik
                                     {
                                         pluginCount++;
                                         TaskObject t_obj_instance = new TaskObject(file, dirName, dirName, null, null);
-                                        ThreadPool.QueueUserWorkItem(new WaitCallback(RunPluginandWriteToRegFile), t_obj_instance);
+                                        RunPluginandWriteToRegFile(t_obj_instance);
 
 
                                     }
