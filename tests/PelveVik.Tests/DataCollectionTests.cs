@@ -112,7 +112,7 @@ public class DataCollectionTests
     public void ServiceRegistersUnderMonoServiceAndEndsWhenStopped()
     {
         string dir = TestAgent.Dir + "service/";
-        string agent = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/agent");
+        string agent = TestAgent.Stubs + "/agent";
         Process.Start(agent, "setup " + dir).WaitForExit();
         Directory.CreateDirectory(dir + "monitoring/Plugins/users");
         File.WriteAllText(dir + "monitoring/Plugins/users/users.bat", "#!/bin/sh\necho '{\"count\":3}'\n");

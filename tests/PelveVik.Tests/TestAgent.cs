@@ -16,12 +16,12 @@ using Xunit;
 static class TestAgent
 {
     internal static readonly string Dir = Path.Combine(Path.GetTempPath(), "pelvevik-" + Guid.NewGuid().ToString("N")) + "/";
+    internal static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
 
     static TestAgent()
     {
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Dir + "registry");
-        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
-        Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
     // A new layout and registry, then the service's start up to its plug-in key
