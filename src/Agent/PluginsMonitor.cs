@@ -22,7 +22,8 @@ namespace PelveVik
 
         public void StopMonitoring()
         {
-            dataCollection.FreeResources();
+            if (dataCollection != null)
+                dataCollection.FreeResources();
         }
         private void ServiceMethod()
         {

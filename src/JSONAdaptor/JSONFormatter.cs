@@ -239,7 +239,7 @@ namespace JSONAdaptor
             {
                 builder.Append(((double)value).ToString("R", CultureInfo.InvariantCulture));
             }
-            else if (value is IFormattable)
+            else if (value is IFormattable && (value.GetType().IsPrimitive || value is decimal))
             {
                 builder.Append(((IFormattable)value).ToString(null, CultureInfo.InvariantCulture));
             }

@@ -1,8 +1,10 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using JSONAdaptor;
 using PelveVik;
@@ -52,6 +54,8 @@ public class UtilTests
         Assert.Equal("q\"\\\n\u00e9/", parsed["s"]);
         Assert.Equal(-150.0, parsed["n"]);
         Assert.Equal(new object[] { null, false, new Hashtable() }, ((ArrayList)parsed["l"]).ToArray());
+        ArrayList written = (ArrayList)JSONFormatter.Instance.ToObject(JSONFormatter.Instance.ToJSON(new ArrayList { DayOfWeek.Monday, Guid.Empty, new DateTime(2026, 12, 11) }));
+        Assert.Equal(new object[] { "Monday", Guid.Empty.ToString(), new DateTime(2026, 12, 11).ToString() }, written.ToArray());
         CultureInfo culture = Thread.CurrentThread.CurrentCulture;
         Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
         try
@@ -70,14 +74,14 @@ public class UtilTests
     {
         TestAgent.Start();
         string cfg = TestAgent.Dir + "monitoring/plugin.cfg";
-        File.WriteAllText(cfg, "[web1]\nhost=\"alpha\"\nurl=http://x/?a=b\n\n[ web2 ]\nhost=beta\n");
+        File.WriteAllText(cfg, "[web1]\nhost=\"alpha\"\nurl=http://x/?a=b\n\n[ web2 ]\nhost=beta\nhost=gamma\n\n[web1]\nport=8080\n");
         Dictionary<string, object> config = ConfigParser.ConfigToHashTable(cfg);
         Assert.Equal(new[] { "web1", "web2" }, config.Keys);
         Dictionary<string, object> web1 = (Dictionary<string, object>)config["web1"];
         Assert.Equal("alpha", web1["host"]);
         Assert.Equal("http://x/?a=b", web1["url"]);
         ConfigParser.HashTableToconfig(config, cfg);
-        Assert.Equal("[web1]\nhost=alpha\nurl=http://x/?a=b\n\n[web2]\nhost=beta\n\n", File.ReadAllText(cfg));
+        Assert.Equal("[web1]\nhost=alpha\nurl=http://x/?a=b\nport=8080\n\n[web2]\nhost=gamma\n\n", File.ReadAllText(cfg));
     }
 
     [Fact]
@@ -90,6 +94,8 @@ public class UtilTests
         Assert.Equal(secret, AES.Decrypt(sha, "plugin-key", "SHA256"));
         Assert.NotEqual(secret, AES.Decrypt(sha, "other-key", "SHA256"));
         Assert.Equal(secret, AES.Decrypt(AES.Encrypt(secret, "plugin-key", "MD5"), "plugin-key", "MD5"));
+        Assert.Equal(secret, AES.Decrypt(AES.Encrypt(secret, "plugin-key", "SHA1"), "plugin-key", "SHA1"));
+        Assert.Equal(secret, AES.Decrypt(AES.Encrypt(secret, "plugin-key"), "plugin-key"));
         Assert.Equal(string.Empty, AES.Encrypt(string.Empty, "plugin-key", "SHA256"));
         Assert.Equal(secret, DES.DecryptECB(DES.EncryptECB(secret, "8bytekey"), "8bytekey"));
         Assert.Equal(secret, Base64.Base64Decode(Base64.Base64Encode(secret)));
@@ -110,5 +116,22 @@ public class UtilTests
             Assert.True(new FileInfo(details + "PluginLog.log").Length < 1024);
         }
         Assert.True(new FileInfo(details + "PluginLog2.log").Length >= 1024 * 1024);
+    }
+
+    [Fact]
+    public void LinesLoggedFromSeveralThreadsAtOnceAreAllWritten()
+    {
+        TestAgent.Start();
+        ArrayList lines = new ArrayList(Enumerable.Range(0, 300).Select(i => "thread line " + i + "\n").ToArray());
+        Thread thread = new Thread(() => Global.log.PrintMultiThreadLog(lines));
+        thread.Start();
+        for (int i = 0; i < 300; i++)
+        {
+            Global.log.PrintText("service line " + i);
+        }
+        thread.Join();
+        string log = File.ReadAllText(TestAgent.Dir + "monitoring/logs/Details/PluginLog.log");
+        Assert.DoesNotContain("PluginError", log);
+        Assert.Equal(300, Regex.Matches(log, "thread line").Count);
     }
 }

@@ -103,6 +103,8 @@ namespace PelveVik
                 template.ClearScheduleQueue();
             } 
             scheduleQueue.Clear();
+            sleeptime = 0;
+            maxtime = 0;
         }
         
         public void CreateAndAddJob(string jName,int jTime)

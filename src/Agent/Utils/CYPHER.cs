@@ -7,7 +7,7 @@ namespace PelveVik.Utils
 {
     public static class DES
     {
-        public static string EncryptECB(string orginalstr, string key = "CHANGEME")
+        public static string EncryptECB(string orginalstr, string key)
         {
             if (String.IsNullOrEmpty(key))
                 throw new ArgumentNullException("  No Key For Encryption\n");
@@ -39,7 +39,7 @@ namespace PelveVik.Utils
         }
         
         
-        public static string DecryptECB(string encryptStr, string key = "CHANGEME")
+        public static string DecryptECB(string encryptStr, string key)
         {   
 
             byte[] keyArray = Encoding.ASCII.GetBytes(key);
@@ -84,7 +84,7 @@ namespace PelveVik.Utils
     
     static class AES
     {
-        static public string Encrypt(string orginalstr, string key = "CHANGEME", string type = "")
+        static public string Encrypt(string orginalstr, string key, string type = Constants.cryptographicHash.sha256)
         {
             string encryptStr = string.Empty;
             if (String.IsNullOrEmpty(key))
@@ -131,7 +131,7 @@ namespace PelveVik.Utils
             return encryptStr;
         }
 
-        static public string Decrypt(string encryptStr, string key = "CHANGEME", string type = "")
+        static public string Decrypt(string encryptStr, string key, string type = Constants.cryptographicHash.sha256)
         {
             string decryptStr = string.Empty;
             if (String.IsNullOrEmpty(key))
@@ -202,6 +202,8 @@ namespace PelveVik.Utils
                 SHA1 sha1 = SHA1.Create();
                 byte[] inputBuffer = Encoding.ASCII.GetBytes(key);
                 byte[] hashKey = sha1.ComputeHash(inputBuffer);
+                // AES takes a 128-bit key: the first 16 bytes of the 20-byte hash
+                Array.Resize(ref hashKey, 16);
 
                 return hashKey;
             }
@@ -216,7 +218,7 @@ namespace PelveVik.Utils
 
     class AES256
     {
-        static public string Encrypt(string orginalstr, string key = "CHANGEME", string type = "")
+        static public string Encrypt(string orginalstr, string key, string type = Constants.cryptographicHash.sha256)
         {
             string encryptStr = string.Empty;
             if (String.IsNullOrEmpty(key))

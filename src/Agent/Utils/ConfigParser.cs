@@ -51,13 +51,13 @@ namespace PelveVik.Utils
                             //Add the previous section into the Hashtable
                             if ((section != null) && (tempHast != null))
                             {
-                                cfgHash.Add(section, tempHast);
+                                cfgHash[section] = tempHast;
                             }
 
-                            //Start new section - we create the second level Hashtable
+                            //Start new section - we create the second level Hashtable, or go on with the one of a repeated section
                             section = strLine.Trim(new char[] { '[', ']', ' ' });
                             Console.WriteLine(section);
-                            tempHast = new Dictionary<string, object>();
+                            tempHast = cfgHash.ContainsKey(section) ? cfgHash[section] as Dictionary<string, object> : new Dictionary<string, object>();
 
                         }
                         else if (strLine.Contains("="))
@@ -73,11 +73,11 @@ namespace PelveVik.Utils
                                 {
                                     value = value.Trim(new char[] { '\"' });
                                     Console.WriteLine(value);
-                                    tempHast.Add(key, value);
+                                    tempHast[key] = value;
                                 }
                                 else
                                 {
-                                    tempHast.Add(key, value);
+                                    tempHast[key] = value;
                                 }
                             }
                         }
@@ -86,7 +86,7 @@ namespace PelveVik.Utils
                     //Add the last section into the Hashtable
                     if ((section != null) && (tempHast != null))
                     {
-                        cfgHash.Add(section, tempHast);
+                        cfgHash[section] = tempHast;
                     }
 
                 }

@@ -98,11 +98,14 @@ namespace PelveVik
             {
                 try
                 {
-                    foreach (System.Object txt in messages)
+                    lock (logLock)
                     {
-                        if (txt != null)
+                        foreach (System.Object txt in messages)
                         {
-                            File.AppendAllText(logFilePath, txt.ToString());
+                            if (txt != null)
+                            {
+                                File.AppendAllText(logFilePath, txt.ToString());
+                            }
                         }
                     }
                 }

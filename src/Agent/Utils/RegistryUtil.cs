@@ -101,7 +101,7 @@ namespace PelveVik.Utils
 
         public static String ReadRegwithDoubleCheck(String key, String keyExtension, String valueName)
         {
-            double maxServiceCount = 0;
+            Version maxServiceCount = new Version(0, 0);
             String value = null;
 
             RegistryKey readKey = Registry.LocalMachine;
@@ -112,8 +112,9 @@ namespace PelveVik.Utils
                 {
                     foreach (string tempKey in Readkey.GetSubKeyNames())
                     {
-                        if(maxServiceCount < double.Parse(tempKey))
-                            maxServiceCount = double.Parse(tempKey);
+                        Version version;
+                        if(Version.TryParse(tempKey, out version) && maxServiceCount < version)
+                            maxServiceCount = version;
                     }
                     String finalKey = key + @"\" + maxServiceCount +@"\"+ keyExtension +@"\";
                     value = ReadReg(finalKey, valueName);
