@@ -6,7 +6,7 @@ using System.IO;
 
 namespace System.Management
 {
-    class ManagementObjectSearcher
+    class ManagementObjectSearcher : IDisposable
     {
         private string query;
 
@@ -43,10 +43,18 @@ namespace System.Management
             }
             return children;
         }
+
+        // /proc holds nothing open between queries
+        public void Dispose()
+        {
+        }
     }
 
-    class ManagementObjectCollection : ArrayList
+    class ManagementObjectCollection : ArrayList, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     class ManagementObject

@@ -222,41 +222,46 @@ namespace PelveVik.Utils
 		{
 			try
 			{
-				if (!Global.pluginDetails.ContainsKey(pluginName))
+				// one at a time, and written at once, so that a missing file starts a new table only once
+				lock (detailsLock)
 				{
-					Hashtable configHash;
-					if (!File.Exists(Global.pluginDetailsPath))
+					if (!Global.pluginDetails.ContainsKey(pluginName))
 					{
-						Global.pluginDetails = new Hashtable();
-					}
-					else
-					{
-						FileInfo fileInfo = new FileInfo(Global.pluginDetailsPath);
-						if (fileInfo.Length <= 0)
+						Hashtable configHash;
+						if (!File.Exists(Global.pluginDetailsPath))
 						{
 							Global.pluginDetails = new Hashtable();
 						}
+						else
+						{
+							FileInfo fileInfo = new FileInfo(Global.pluginDetailsPath);
+							if (fileInfo.Length <= 0)
+							{
+								Global.pluginDetails = new Hashtable();
+							}
 
+
+						}
+
+						configHash = new Hashtable();
+						configHash.Add("pluginkey", "NULL");
+						configHash.Add("status", "2");
+						configHash.Add("JsonCount", "0");
+						configHash.Add("version", "1");
+						configHash.Add("displayname", "");
+						configHash.Add("heartbeat", "True");
+						configHash.Add("pluginName", dirName);
+						configHash.Add("timeout", Global.scripttimeout);
+						configHash.Add("dcinterval", Global.pollInterval.ToString());
+
+
+						lock (Global.pluginDetails)
+						{
+							Global.pluginDetails.Add(pluginName, configHash);
+						}
+						WriteToPluginDetails(true);
 
 					}
-
-					configHash = new Hashtable();
-					configHash.Add("pluginkey", "NULL");
-					configHash.Add("status", "2");
-					configHash.Add("JsonCount", "0");
-					configHash.Add("version", "1");
-					configHash.Add("displayname", "");
-					configHash.Add("heartbeat", "True");
-					configHash.Add("pluginName", dirName);
-					configHash.Add("timeout", Global.scripttimeout);
-					configHash.Add("dcinterval", Global.pollInterval.ToString());
-
-
-					lock (Global.pluginDetails)
-					{
-						Global.pluginDetails.Add(pluginName, configHash);
-					}
-
 				}
 
 			}
@@ -274,30 +279,35 @@ namespace PelveVik.Utils
 		{
 			try
 			{
-				if (!Global.pluginDetails.ContainsKey(pluginName))
+				// one at a time, and written at once, so that a missing file starts a new table only once
+				lock (detailsLock)
 				{
-					if (!File.Exists(Global.pluginDetailsPath))
+					if (!Global.pluginDetails.ContainsKey(pluginName))
 					{
-						Global.pluginDetails = new Hashtable();
+						if (!File.Exists(Global.pluginDetailsPath))
+						{
+							Global.pluginDetails = new Hashtable();
+						}
+
+						Hashtable configHash = new Hashtable();
+						configHash.Add("pluginkey", "NULL");
+						configHash.Add("status", "2");
+						configHash.Add("JsonCount", "0");
+						configHash.Add("version", "1");
+						configHash.Add("displayname", "");
+						configHash.Add("heartbeat", "True");
+						configHash.Add("error_msg", error);
+						configHash.Add("pluginName", dirName);
+						configHash.Add("timeout", Global.scripttimeout);
+						configHash.Add("dcinterval", Global.pollInterval.ToString());
+
+						lock (Global.pluginDetails)
+						{
+							Global.pluginDetails.Add(pluginName, configHash);
+						}
+						WriteToPluginDetails(true);
+
 					}
-
-					Hashtable configHash = new Hashtable();
-					configHash.Add("pluginkey", "NULL");
-					configHash.Add("status", "2");
-					configHash.Add("JsonCount", "0");
-					configHash.Add("version", "1");
-					configHash.Add("displayname", "");
-					configHash.Add("heartbeat", "True");
-					configHash.Add("error_msg", error);
-					configHash.Add("pluginName", dirName);
-					configHash.Add("timeout", Global.scripttimeout);
-					configHash.Add("dcinterval", Global.pollInterval.ToString());
-
-					lock (Global.pluginDetails)
-					{
-						Global.pluginDetails.Add(pluginName, configHash);
-					}
-
 				}
 			}
 			catch (Exception e)
@@ -483,22 +493,23 @@ namespace PelveVik.Utils
 			try
 			{
 				string queryStr = "Select * From Win32_Process Where ParentProcessID=" + pid;
-				ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(queryStr);
-				ManagementObjectCollection processCollection = processSearcher.Get();
-
-				foreach (ManagementObject mo in processCollection)
+				using (ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(queryStr))
+				using (ManagementObjectCollection processCollection = processSearcher.Get())
 				{
-					var processID = Convert.ToInt32(mo["ProcessID"]);
-					Global.log.PrintText("KillProcessAndChildren :: " + mo["Name"], false);
-					if (processID > 10)
+					foreach (ManagementObject mo in processCollection)
 					{
-						KillProcessAndChildren(processID);
-					}
-					else
-					{
-						Global.log.PrintText("KillProcessAndChildren :: skipping process " + processID, false);
-					}
+						var processID = Convert.ToInt32(mo["ProcessID"]);
+						Global.log.PrintText("KillProcessAndChildren :: " + mo["Name"], false);
+						if (processID > 10)
+						{
+							KillProcessAndChildren(processID);
+						}
+						else
+						{
+							Global.log.PrintText("KillProcessAndChildren :: skipping process " + processID, false);
+						}
 
+					}
 				}
 
 				try
@@ -525,12 +536,13 @@ namespace PelveVik.Utils
 			try
 			{
 				string queryStr = "Select * From Win32_Process Where ParentProcessID=" + pid;
-				ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(queryStr);
-				ManagementObjectCollection processCollection = processSearcher.Get();
-
-				foreach (ManagementObject mo in processCollection)
+				using (ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(queryStr))
+				using (ManagementObjectCollection processCollection = processSearcher.Get())
 				{
-					KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]));
+					foreach (ManagementObject mo in processCollection)
+					{
+						KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]));
+					}
 				}
 			}
 
@@ -713,7 +725,7 @@ namespace PelveVik.Utils
 			{
 				foreach (string key in dataHash.Keys)
 				{
-					if (dataHash[key].GetType() == typeof(Hashtable))
+					if (dataHash[key] != null && dataHash[key].GetType() == typeof(Hashtable))
 					{
 						resultHash.Add(key, HashToDictionary(dataHash[key] as Hashtable));
 					}
@@ -796,7 +808,7 @@ namespace PelveVik.Utils
 						tempDict = new Dictionary<string, object>();
 						foreach (string k in tempHash.Keys)
 						{
-							if (tempHash[k].GetType() == typeof(Hashtable) || tempHash[k].GetType() == typeof(Dictionary<string, object>))
+							if (tempHash[k] != null && (tempHash[k].GetType() == typeof(Hashtable) || tempHash[k].GetType() == typeof(Dictionary<string, object>)))
 							{
 								temp = new Dictionary<string, object>();
 								conf = new Hashtable();
@@ -814,9 +826,9 @@ namespace PelveVik.Utils
 										}
 										else
 										{
-											temp.Add(key, dicConfigHash[key].ToString());
+											temp.Add(key, Convert.ToString(dicConfigHash[key]));
 										}
-										conf.Add(key, dicConfigHash[key].ToString());
+										conf.Add(key, Convert.ToString(dicConfigHash[key]));
 									}
 									/****************** Encrypting the key which is not encrypted *********************/
 									/****************** Decrypting the encrypted_ key if it is decrytable *************/
@@ -845,7 +857,7 @@ namespace PelveVik.Utils
 										}
 										else
 										{
-											temp[key] = dicConfigHash[key].ToString();
+											temp[key] = Convert.ToString(dicConfigHash[key]);
 										}
 									}
 									/****************** Decrypting the encrypted_ key if it is decrytable *************/

@@ -53,8 +53,10 @@ public class DataCollectionTests
     {
         TestAgent.Start();
         TestAgent.Plugin("web", "web.py", "import json, sys\nprint(json.dumps({'args': sys.argv[1:]}))\n");
-        TestAgent.Plugin("web", "web.cfg", "[site1]\nurl=\"http://a\"\n\n[site2]\nurl=http://b\n");
-        TestAgent.RunService(() => Written(Register + "site1.txt", Register + "site2.txt", Register + "PluginRegister.txt"));
+        TestAgent.Plugin("web", "web.cfg", "[site1]\nurl=\"http://a\"\n\n[site2]\nurl=http://b\n\n[site3]\nurl=http://c\n");
+        TestAgent.RunService(() => Written(Register + "site1.txt", Register + "site2.txt", Register + "site3.txt", Register + "PluginRegister.txt"));
+        Assert.Equal(new[] { "site1", "site2", "site3" }, ((ArrayList)TestAgent.ReadJson(Register + "PluginRegister.txt")).Cast<string>().OrderBy(n => n));
+        Assert.Equal(new[] { "site1", "site2", "site3" }, ((Hashtable)TestAgent.ReadJson(Details)).Keys.Cast<string>().OrderBy(n => n));
         Assert.Equal(new ArrayList { "--url=http://a" }, ((Hashtable)((Hashtable)TestAgent.ReadJson(Register + "site1.txt"))["data"])["args"]);
         Assert.Equal(new ArrayList { "--url=http://b" }, ((Hashtable)((Hashtable)TestAgent.ReadJson(Register + "site2.txt"))["data"])["args"]);
         Dictionary<string, object> cfg = ConfigParser.ConfigToHashTable(TestAgent.Dir + "monitoring/Plugins/web/web.cfg");

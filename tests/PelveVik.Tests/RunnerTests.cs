@@ -19,6 +19,8 @@ public class RunnerTests
         TestAgent.Start();
         string path = TestAgent.Plugin("pycheck", "pycheck.py", "import json, sys\nprint(json.dumps({'args': sys.argv[1:]}))\n");
         Assert.Equal(new ArrayList { "--server=db one" }, Run(path, TestAgent.Args("server", "db one"))["args"]);
+        string large = TestAgent.Plugin("pylarge", "pylarge.py", "print('{\"text\":\"' + 'x' * 100000 + '\"}')\n");
+        Assert.Equal(100000, ((string)Run(large, null, 5)["text"]).Length);
     }
 
     [Fact]
@@ -40,6 +42,8 @@ public class RunnerTests
         Assert.Equal("/site:db one", Run(vbs, TestAgent.Args("site", "db one"))["arg"]);
         string js = TestAgent.Plugin("jscheck", "jscheck.js", "WScript.Echo('{\"arg\":\"' + WScript.Arguments(0) + '\"}');\n");
         Assert.Equal("/site:db one", Run(js, TestAgent.Args("site", "db one"))["arg"]);
+        string large = TestAgent.Plugin("vblarge", "vblarge.vbs", "WScript.Echo \"{\"\"text\"\":\"\"\" & String(100000, \"x\") & \"\"\"}\"\n");
+        Assert.Equal(100000, ((string)Run(large, null, 5)["text"]).Length);
     }
 
     [Fact]
@@ -48,6 +52,8 @@ public class RunnerTests
         TestAgent.Start();
         string path = TestAgent.Plugin("batcheck", "batcheck.bat", "#!/bin/sh\necho \"{\\\"arg\\\":\\\"$1\\\"}\"\n");
         Assert.Equal("site=db one", Run(path, TestAgent.Args("site", "db one"))["arg"]);
+        string large = TestAgent.Plugin("batlarge", "batlarge.bat", "#!/bin/sh\nprintf '{\"text\":\"'\nhead -c 100000 /dev/zero | tr '\\0' x\necho '\"}'\n");
+        Assert.Equal(100000, ((string)Run(large, null, 5)["text"]).Length);
     }
 
     [Fact]

@@ -76,7 +76,8 @@ namespace PelveVik
                 pluginfilepath = agentInstallDir + "monitoring\\bin\\Pluginbin\\Plugins";
                 string t = RegistryUtil.ReadReg(regKeyName, "AgentLogLevel");
 
-                if (int.Parse(t) >= 3)
+                int level;
+                if (int.TryParse(t, out level) && level >= 3)
                 {
                     isdebug = true;
                 }

@@ -4,6 +4,7 @@ using PelveVik.Interface;
 using System.Diagnostics;
 using JSONAdaptor;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace PelveVik.Utils.ScriptUtils
 {
@@ -64,6 +65,9 @@ namespace PelveVik.Utils.ScriptUtils
                 scriptProcess.StartInfo.RedirectStandardError = true;
                 scriptProcess.StartInfo.RedirectStandardOutput = true;
                 scriptProcess.Start();
+                // Read both streams while the script runs, so that it never blocks on a full pipe
+                Task<string> stdoutTask = scriptProcess.StandardOutput.ReadToEndAsync();
+                Task<string> stderrTask = scriptProcess.StandardError.ReadToEndAsync();
 
                 if (!scriptProcess.WaitForExit(scripttimeout))
                 {
@@ -71,8 +75,8 @@ namespace PelveVik.Utils.ScriptUtils
                     isTimeOut = true;
 
                 }
-                output = scriptProcess.StandardOutput.ReadToEnd();
-                string error = scriptProcess.StandardError.ReadToEnd();
+                output = stdoutTask.Result;
+                string error = stderrTask.Result;
                 if (error.Length > 0)
                 {
                     // While running the script got some error

@@ -76,11 +76,18 @@ namespace PelveVik.Utils.ScriptUtils
                 scriptProcess.StartInfo.RedirectStandardOutput = true;
 
                 scriptProcess.Start();
-                scriptProcess.PriorityClass = ProcessPriorityClass.High;
 
                 //Read the Script output and std error .
                 Task<string> stdoutTask = scriptProcess.StandardOutput.ReadToEndAsync();
                 Task<string> stderrTask = scriptProcess.StandardError.ReadToEndAsync();
+                try
+                {
+                    scriptProcess.PriorityClass = ProcessPriorityClass.High;
+                }
+                catch (InvalidOperationException)
+                {
+                    // the script has already ended
+                }
 
                 if (!scriptProcess.WaitForExit(scripttimeout))
                 {

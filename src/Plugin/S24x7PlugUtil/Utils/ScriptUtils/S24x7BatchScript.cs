@@ -4,6 +4,7 @@ using PelveVik.Interface;
 using System.Diagnostics;
 using JSONAdaptor;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace PelveVik.Utils.ScriptUtils
 {
@@ -60,14 +61,17 @@ namespace PelveVik.Utils.ScriptUtils
                 }
                 Global.log.PrintDebugText("BatchScript :: " + batProcess.StartInfo.Arguments + "   " + (scripttimeout), register);
                 batProcess.Start();
+                // Read both streams while the script runs, so that it never blocks on a full pipe
+                Task<string> stdoutTask = batProcess.StandardOutput.ReadToEndAsync();
+                Task<string> stderrTask = batProcess.StandardError.ReadToEndAsync();
                 
                 if (!batProcess.WaitForExit(scripttimeout))
                 {
                     Util.KillProcessTree(batProcess, true);
                     isTimeOut = true;
                 }
-                output = batProcess.StandardOutput.ReadToEnd();
-                string error = batProcess.StandardError.ReadToEnd();
+                output = stdoutTask.Result;
+                string error = stderrTask.Result;
                 if (error.Length > 0)
                 {
                     // While batch Execution got some error

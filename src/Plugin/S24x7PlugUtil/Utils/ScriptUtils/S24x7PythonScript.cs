@@ -4,6 +4,7 @@ using PelveVik.Interface;
 using System.Diagnostics;
 using JSONAdaptor;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace PelveVik.Utils.ScriptUtils
 {
@@ -52,9 +53,11 @@ namespace PelveVik.Utils.ScriptUtils
                 {
                     if (shebang[0].Equals('#') && shebang[1].Equals('!'))
                     {
-                        if (!shebang[2].Equals('/'))
+                        // the folder of the interpreter, or the interpreter itself (#!C:\Python39\python.exe)
+                        string interpreter = shebang.Substring(2).Trim();
+                        if (interpreter.Length > 0 && !interpreter.StartsWith("/"))
                         {
-                            pythonPath = shebang.Substring(2) + ("\\");
+                            pythonPath = interpreter.EndsWith("python.exe", StringComparison.OrdinalIgnoreCase) ? interpreter.Remove(interpreter.Length - "python.exe".Length) : interpreter + ("\\");
                             pathFromShebang = true;
                         }
                     }
@@ -81,6 +84,10 @@ namespace PelveVik.Utils.ScriptUtils
                         {
                             Global.pythonPath = "temp";
                         }	
+                        else if (Global.pythonPath != "path")
+                        {
+                            pythonPath = Global.pythonPath + ("\\");
+                        }
                     }
                 }
 
@@ -106,14 +113,17 @@ namespace PelveVik.Utils.ScriptUtils
 					pythonProcess.StartInfo.RedirectStandardError = true;
 					pythonProcess.StartInfo.RedirectStandardOutput = true;
 					pythonProcess.Start();
+					// Read both streams while the script runs, so that it never blocks on a full pipe
+					Task<string> stdoutTask = pythonProcess.StandardOutput.ReadToEndAsync();
+					Task<string> stderrTask = pythonProcess.StandardError.ReadToEndAsync();
 					
 					if (!pythonProcess.WaitForExit(scripttimeout))
 					{
 						Util.KillProcessTree(pythonProcess, true);				
 						isTimeOut = true;
 					}
-					output = pythonProcess.StandardOutput.ReadToEnd();
-					string error = pythonProcess.StandardError.ReadToEnd();
+					output = stdoutTask.Result;
+					string error = stderrTask.Result;
 
 					if (error.Length > 0)
 					{

@@ -29,7 +29,7 @@ namespace PelveVik
             Util.WaitForPluginKey();   
             Util.SchedulePlugin();
             Global.pluginFiles = GetListOfPluginFiles();
-            Global.pluginReg = new ArrayList();
+            Global.pluginReg = ArrayList.Synchronized(new ArrayList());
             this.registerThread = new Thread(new ThreadStart(RegisterPlugin));
             registerThread.IsBackground = true;
             registerThread.Start();
@@ -514,7 +514,7 @@ namespace PelveVik
                 String output = PluginUtil.RunPlugin(file, instanceData, int.Parse(Util.GetPlugiDetailsElement(instance, "timeout", true)), true);
                 //Check whether registration is empty or not, if empty , add Error to Plugin Details file
                 Object jsonObject;
-                jsonObject = JSONFormatter.Instance.ToObject(output);
+                jsonObject = JSONFormatter.Instance.ToObject(output) as Hashtable;
 
                 if (jsonObject != null)
                 {
@@ -627,7 +627,8 @@ namespace PelveVik
             {
                 Global.log.PrintText("RunPluginandWritetoFile :: " + dirName + " - " + instanceName);
                 Hashtable datatable = new Hashtable();
-                Hashtable table = JSONFormatter.Instance.ToObject(PluginUtil.RunPlugin(file, instancedata, int.Parse(Util.GetPlugiDetailsElement(instanceName, "timeout")), false)) as Hashtable;
+                String output = PluginUtil.RunPlugin(file, instancedata, int.Parse(Util.GetPlugiDetailsElement(instanceName, "timeout")), false);
+                Hashtable table = JSONFormatter.Instance.ToObject(output) as Hashtable;
                 Global.log.PrintDebugText(JSONFormatter.Instance.ToJSON(table));
 
                 if (table != null)
@@ -708,7 +709,7 @@ namespace PelveVik
                     datatable.Add("availability", "0");
                     if (!datatable.ContainsKey("msg"))
                     {
-                        String errorMessage = "Plugin output is empty or not in Json format \\n " + table;
+                        String errorMessage = "Plugin output is empty or not in Json format \\n " + output;
                         datatable.Add("msg", errorMessage);
                         Util.SetPlugiDetailsElement(instanceName, "error_msg", errorMessage, false);
                     }
@@ -775,7 +776,7 @@ namespace PelveVik
                                 foreach (String instance in instanceTable.Keys)
                                 {
                                     Global.log.PrintText(dirName + " - " + instance + " Plugin Count :: " + pluginCount, true);
-                                    if (pluginCount <= Global.maxplugins)
+                                    if (pluginCount < Global.maxplugins)
                                     {
                                         if (!Global.pluginFiles.ContainsKey(instance) && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("5") && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("3") && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("0"))
                                         {
@@ -815,7 +816,7 @@ namespace PelveVik
                             else
                             {
                                 Global.log.PrintDebugText(dirName + " Plugin Count :: " + pluginCount, true);
-                                if (pluginCount <= Global.maxplugins)
+                                if (pluginCount < Global.maxplugins)
                                 {
                                     if (!Global.pluginFiles.ContainsKey(dirName) && !Util.GetPlugiDetailsElement(dirName, "status", true).Equals("5") && !Util.GetPlugiDetailsElement(dirName, "status", true).Equals("3"))
                                     {
