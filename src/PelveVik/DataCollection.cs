@@ -96,7 +96,7 @@ namespace PelveVik
                                                 foreach (SchedulerJob sj in sque.queue)
                                                 {
                                                     ManualResetEvent manualEvent = new ManualResetEvent(false);
-                                                    String pluginname = Util.GetPlugiDetailsElement(sj.JobName, "pluginName");
+                                                    String pluginname = Util.GetPluginDetailsElement(sj.JobName, "pluginName");
                                                     if (String.IsNullOrEmpty(pluginname))
                                                     {
                                                         pluginname = sj.JobName;
@@ -315,12 +315,12 @@ namespace PelveVik
                 {
                     foreach (String pluginNametemp in Global.pluginDetails.Keys)
                     {
-                            if (!(Util.GetPlugiDetailsElement(pluginNametemp, "pluginkey", register).Equals("NULL")
-                                || Util.GetPlugiDetailsElement(pluginNametemp, "status", register).Equals("2")
-                                || Util.GetPlugiDetailsElement(pluginNametemp, "status", register).Equals("3")))
+                            if (!(Util.GetPluginDetailsElement(pluginNametemp, "pluginkey", register).Equals("NULL")
+                                || Util.GetPluginDetailsElement(pluginNametemp, "status", register).Equals("2")
+                                || Util.GetPluginDetailsElement(pluginNametemp, "status", register).Equals("3")))
                             {
                                 Global.log.PrintDebugText("GetListOfPluginFiles :: " + pluginNametemp, true);
-                                rhashtable.Add(pluginNametemp, int.Parse(Util.GetPlugiDetailsElement(pluginNametemp, "JsonCount")));
+                                rhashtable.Add(pluginNametemp, int.Parse(Util.GetPluginDetailsElement(pluginNametemp, "JsonCount")));
                             }
                     }
                 }
@@ -341,7 +341,7 @@ namespace PelveVik
             {
                 foreach (String pluginName in Global.pluginFiles.Keys)
                 {
-                    Util.SetPlugiDetailsElement(pluginName, "JsonCount", Global.pluginFiles[pluginName].ToString());
+                    Util.SetPluginDetailsElement(pluginName, "JsonCount", Global.pluginFiles[pluginName].ToString());
 
                 }
             }
@@ -413,7 +413,7 @@ namespace PelveVik
 
                                         if (jobName != null)
                                         {
-                                            if (Global.pluginFiles.ContainsKey(jobName) && Util.GetPlugiDetailsElement(jobName, "status").Equals("0"))
+                                            if (Global.pluginFiles.ContainsKey(jobName) && Util.GetPluginDetailsElement(jobName, "status").Equals("0"))
                                             {
                                                 RunPluginandWritetoFile(file, dirName, jobName, instanceTable[jobName] as Hashtable, null);
                                             }
@@ -421,7 +421,7 @@ namespace PelveVik
                                         else
                                             Global.log.PrintText(dirName + " :: null instance ");
                                     }
-                                    else if (Global.pluginFiles.ContainsKey(dirName) && Util.GetPlugiDetailsElement(dirName, "status").Equals("0"))
+                                    else if (Global.pluginFiles.ContainsKey(dirName) && Util.GetPluginDetailsElement(dirName, "status").Equals("0"))
                                     {
                                         RunPluginandWritetoFile(file, dirName, dirName, null, null);
                                     }
@@ -511,7 +511,7 @@ namespace PelveVik
                 Hashtable regtable = new Hashtable();
                 Global.pluginReg.Add(instance);
                 Util.AddPluginDetails(dirName, instance);
-                String output = PluginUtil.RunPlugin(file, instanceData, int.Parse(Util.GetPlugiDetailsElement(instance, "timeout", true)), true);
+                String output = PluginUtil.RunPlugin(file, instanceData, int.Parse(Util.GetPluginDetailsElement(instance, "timeout", true)), true);
                 //Check whether registration is empty or not, if empty , add Error to Plugin Details file
                 Object jsonObject;
                 jsonObject = JSONFormatter.Instance.ToObject(output) as Hashtable;
@@ -521,37 +521,37 @@ namespace PelveVik
                     Hashtable table = jsonObject as Hashtable;
 
 
-                    if (table["plugin_version"] != null && !Util.GetPlugiDetailsElement(instance, "version", true).Equals(table["plugin_version"].ToString()))
+                    if (table["plugin_version"] != null && !Util.GetPluginDetailsElement(instance, "version", true).Equals(table["plugin_version"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instance, "version", table["plugin_version"].ToString(), true);
+                        Util.SetPluginDetailsElement(instance, "version", table["plugin_version"].ToString(), true);
                         regtable.Add("version", table["plugin_version"].ToString());
                     }
-                    else if (table["version"] != null && !Util.GetPlugiDetailsElement(instance, "version", true).Equals(table["version"].ToString()))
+                    else if (table["version"] != null && !Util.GetPluginDetailsElement(instance, "version", true).Equals(table["version"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instance, "version", table["version"].ToString(), true);
+                        Util.SetPluginDetailsElement(instance, "version", table["version"].ToString(), true);
                         regtable.Add("version", table["version"].ToString());
                     }
 
-                    if (table["heartbeat"] != null && !Util.GetPlugiDetailsElement(instance, "heartbeat", true).Equals(table["heartbeat"].ToString()))
+                    if (table["heartbeat"] != null && !Util.GetPluginDetailsElement(instance, "heartbeat", true).Equals(table["heartbeat"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instance, "heartbeat", table["heartbeat"].ToString(), true);
+                        Util.SetPluginDetailsElement(instance, "heartbeat", table["heartbeat"].ToString(), true);
                     }
-                    else if (table["heartbeat_required"] != null && !Util.GetPlugiDetailsElement(instance, "heartbeat", true).Equals(table["heartbeat_required"].ToString()))
+                    else if (table["heartbeat_required"] != null && !Util.GetPluginDetailsElement(instance, "heartbeat", true).Equals(table["heartbeat_required"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instance, "heartbeat", table["heartbeat_required"].ToString(), true);
+                        Util.SetPluginDetailsElement(instance, "heartbeat", table["heartbeat_required"].ToString(), true);
                     }
 
-                    if (table["displayname"] != null && !Util.GetPlugiDetailsElement(instance, "displayname", true).Equals(table["displayname"].ToString()))
+                    if (table["displayname"] != null && !Util.GetPluginDetailsElement(instance, "displayname", true).Equals(table["displayname"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instance, "displayname", table["displayname"].ToString(), true);
+                        Util.SetPluginDetailsElement(instance, "displayname", table["displayname"].ToString(), true);
                     }
-                    else if (table["display_name"] != null && !Util.GetPlugiDetailsElement(instance, "displayname", true).Equals(table["display_name"].ToString()))
+                    else if (table["display_name"] != null && !Util.GetPluginDetailsElement(instance, "displayname", true).Equals(table["display_name"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instance, "displayname", table["display_name"].ToString(), true);
+                        Util.SetPluginDetailsElement(instance, "displayname", table["display_name"].ToString(), true);
                     }
                     else if (table["displayname"] == null && table["display_name"] == null)
                     {
-                        Util.SetPlugiDetailsElement(instance, "displayname", instance + "-" + Dns.GetHostName() + "." + IPGlobalProperties.GetIPGlobalProperties().DomainName, true);
+                        Util.SetPluginDetailsElement(instance, "displayname", instance + "-" + Dns.GetHostName() + "." + IPGlobalProperties.GetIPGlobalProperties().DomainName, true);
                     }
 
                     if (table["msg"] != null)
@@ -560,7 +560,7 @@ namespace PelveVik
                     }
                     else
                     {
-                        Util.RemovePlugiDetailsElement(instance, "error_msg", true); //if there is no msg, then remove the error message from plugin details file.
+                        Util.RemovePluginDetailsElement(instance, "error_msg", true); //if there is no msg, then remove the error message from plugin details file.
                     }
                     Hashtable jsonResult = PluginUtil.GetPluginData(table);
 
@@ -580,11 +580,11 @@ namespace PelveVik
                         if (!regtable.ContainsKey("msg"))
                         {
                             regtable.Add("msg", "Data is empty or not in key value pair format");
-                            Util.SetPlugiDetailsElement(instance, "error_msg", "Data is empty or not in key value pair format", true);
+                            Util.SetPluginDetailsElement(instance, "error_msg", "Data is empty or not in key value pair format", true);
                         }
                         else
                         {
-                            Util.SetPlugiDetailsElement(instance, "error_msg", table["msg"].ToString(), true);
+                            Util.SetPluginDetailsElement(instance, "error_msg", table["msg"].ToString(), true);
                        
                         }
                     }
@@ -603,7 +603,7 @@ namespace PelveVik
                     {
                         String errorMessage = "Plugin output is empty or not in Json format \\n " + output;
                         regtable.Add("msg", errorMessage);
-                        Util.SetPlugiDetailsElement(instance, "error_msg", errorMessage, true);
+                        Util.SetPluginDetailsElement(instance, "error_msg", errorMessage, true);
                     }
                 }
 
@@ -627,21 +627,21 @@ namespace PelveVik
             {
                 Global.log.PrintText("RunPluginandWritetoFile :: " + dirName + " - " + instanceName);
                 Hashtable datatable = new Hashtable();
-                String output = PluginUtil.RunPlugin(file, instancedata, int.Parse(Util.GetPlugiDetailsElement(instanceName, "timeout")), false);
+                String output = PluginUtil.RunPlugin(file, instancedata, int.Parse(Util.GetPluginDetailsElement(instanceName, "timeout")), false);
                 Hashtable table = JSONFormatter.Instance.ToObject(output) as Hashtable;
                 Global.log.PrintDebugText(JSONFormatter.Instance.ToJSON(table));
 
                 if (table != null)
                 {
-                    if (table["plugin_version"] != null && !Util.GetPlugiDetailsElement(instanceName, "version").Equals(table["plugin_version"].ToString()))
+                    if (table["plugin_version"] != null && !Util.GetPluginDetailsElement(instanceName, "version").Equals(table["plugin_version"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instanceName, "version", table["plugin_version"].ToString());
+                        Util.SetPluginDetailsElement(instanceName, "version", table["plugin_version"].ToString());
                         if (table["units"] != null)
                             datatable.Add("units", table["units"]);
                     }
-                    else if (table["version"] != null && !Util.GetPlugiDetailsElement(instanceName, "version").Equals(table["version"].ToString()))
+                    else if (table["version"] != null && !Util.GetPluginDetailsElement(instanceName, "version").Equals(table["version"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instanceName, "version", table["version"].ToString());
+                        Util.SetPluginDetailsElement(instanceName, "version", table["version"].ToString());
                         if (table["units"] != null)
                             datatable.Add("units", table["units"]);
                     }
@@ -656,16 +656,16 @@ namespace PelveVik
                     }
                     else
                     {
-                        datatable.Add("version", Util.GetPlugiDetailsElement(instanceName, "version"));
+                        datatable.Add("version", Util.GetPluginDetailsElement(instanceName, "version"));
                     }
 
-                    if (table["heartbeat"] != null && !Util.GetPlugiDetailsElement(instanceName, "heartbeat").Equals(table["heartbeat"].ToString()))
+                    if (table["heartbeat"] != null && !Util.GetPluginDetailsElement(instanceName, "heartbeat").Equals(table["heartbeat"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instanceName, "heartbeat", table["heartbeat"].ToString());
+                        Util.SetPluginDetailsElement(instanceName, "heartbeat", table["heartbeat"].ToString());
                     }
-                    else if (table["heartbeat_required"] != null && !Util.GetPlugiDetailsElement(instanceName, "heartbeat").Equals(table["heartbeat_required"].ToString()))
+                    else if (table["heartbeat_required"] != null && !Util.GetPluginDetailsElement(instanceName, "heartbeat").Equals(table["heartbeat_required"].ToString()))
                     {
-                        Util.SetPlugiDetailsElement(instanceName, "heartbeat", table["heartbeat_required"].ToString());
+                        Util.SetPluginDetailsElement(instanceName, "heartbeat", table["heartbeat_required"].ToString());
                     }
                     if (table["msg"] != null)
                     {
@@ -673,7 +673,7 @@ namespace PelveVik
                     }
                     else
                     {
-                        Util.RemovePlugiDetailsElement(instanceName, "error_msg"); //if there is no msg, then remove the error message from plugin details file.
+                        Util.RemovePluginDetailsElement(instanceName, "error_msg"); //if there is no msg, then remove the error message from plugin details file.
                     }
                     Hashtable jsonResult = PluginUtil.GetPluginData(table);
 
@@ -690,11 +690,11 @@ namespace PelveVik
                         if (!datatable.ContainsKey("msg"))
                         {
                             datatable.Add("msg", "Data is empty or not in key value pair format");
-                            Util.SetPlugiDetailsElement(instanceName, "error_msg", "Data is empty or not in key value pair format", false);
+                            Util.SetPluginDetailsElement(instanceName, "error_msg", "Data is empty or not in key value pair format", false);
                         }
                         else
                         {
-                            Util.SetPlugiDetailsElement(instanceName, "error_msg", table["msg"].ToString(), false);
+                            Util.SetPluginDetailsElement(instanceName, "error_msg", table["msg"].ToString(), false);
                         }
                     }
                     if (table["status"] != null)
@@ -711,7 +711,7 @@ namespace PelveVik
                     {
                         String errorMessage = "Plugin output is empty or not in Json format \\n " + output;
                         datatable.Add("msg", errorMessage);
-                        Util.SetPlugiDetailsElement(instanceName, "error_msg", errorMessage, false);
+                        Util.SetPluginDetailsElement(instanceName, "error_msg", errorMessage, false);
                     }
                 }
                 String jretresult = JSONFormatter.Instance.ToJSON(datatable);
@@ -778,7 +778,7 @@ namespace PelveVik
                                     Global.log.PrintText(dirName + " - " + instance + " Plugin Count :: " + pluginCount, true);
                                     if (pluginCount < Global.maxplugins)
                                     {
-                                        if (!Global.pluginFiles.ContainsKey(instance) && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("5") && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("3") && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("0"))
+                                        if (!Global.pluginFiles.ContainsKey(instance) && !Util.GetPluginDetailsElement(instance, "status", true).Equals("5") && !Util.GetPluginDetailsElement(instance, "status", true).Equals("3") && !Util.GetPluginDetailsElement(instance, "status", true).Equals("0"))
                                         {
                                             pluginCount++;
                                             ManualResetEvent manualEventReg = new ManualResetEvent(false);
@@ -795,7 +795,7 @@ namespace PelveVik
                                     }
                                     else
                                     {
-                                        if (!Global.pluginFiles.ContainsKey(instance) && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("5") && !Util.GetPlugiDetailsElement(instance, "status", true).Equals("3"))
+                                        if (!Global.pluginFiles.ContainsKey(instance) && !Util.GetPluginDetailsElement(instance, "status", true).Equals("5") && !Util.GetPluginDetailsElement(instance, "status", true).Equals("3"))
                                         {
                                             Util.AddPluginDetails(dirName, instance, "Reached maximum number of plugins - Instance");
                                             Global.log.PrintText("Reached maximum number of plugins ..... Plugin name:  " + dirName + "  " + instance, true);
@@ -818,7 +818,7 @@ namespace PelveVik
                                 Global.log.PrintDebugText(dirName + " Plugin Count :: " + pluginCount, true);
                                 if (pluginCount < Global.maxplugins)
                                 {
-                                    if (!Global.pluginFiles.ContainsKey(dirName) && !Util.GetPlugiDetailsElement(dirName, "status", true).Equals("5") && !Util.GetPlugiDetailsElement(dirName, "status", true).Equals("3"))
+                                    if (!Global.pluginFiles.ContainsKey(dirName) && !Util.GetPluginDetailsElement(dirName, "status", true).Equals("5") && !Util.GetPluginDetailsElement(dirName, "status", true).Equals("3"))
                                     {
                                         pluginCount++;
                                         TaskObject t_obj_instance = new TaskObject(file, dirName, dirName, null, null);
@@ -833,7 +833,7 @@ namespace PelveVik
                                 }
                                 else
                                 {
-                                    if (!Global.pluginFiles.ContainsKey(dirName) && !Util.GetPlugiDetailsElement(dirName, "status", true).Equals("5") && !Util.GetPlugiDetailsElement(dirName, "status", true).Equals("3"))
+                                    if (!Global.pluginFiles.ContainsKey(dirName) && !Util.GetPluginDetailsElement(dirName, "status", true).Equals("5") && !Util.GetPluginDetailsElement(dirName, "status", true).Equals("3"))
                                     {
 
                                         Util.AddPluginDetails(dirName, dirName, "Reached maximum number of plugins");

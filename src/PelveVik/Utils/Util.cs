@@ -40,7 +40,7 @@ namespace PelveVik.Utils
 			}
 		}
 
-		internal static string GetPlugiDetailsElement(string name, string key, bool register = false)
+		internal static string GetPluginDetailsElement(string name, string key, bool register = false)
 		{
 
 			try
@@ -64,7 +64,7 @@ namespace PelveVik.Utils
 
 		}
 
-		internal static string GetPlugiDetailsElementReg(string name, string key)
+		internal static string GetPluginDetailsElementReg(string name, string key)
 		{
 
 			try
@@ -88,7 +88,7 @@ namespace PelveVik.Utils
 
 		}
 
-		internal static void SetPlugiDetailsElement(String name, String key, string value, bool register = false)
+		internal static void SetPluginDetailsElement(String name, String key, string value, bool register = false)
 		{
 			try
 			{
@@ -420,7 +420,7 @@ namespace PelveVik.Utils
 		}
 
 
-		internal static void RemovePlugiDetailsElement(String name, String key, bool register = false)
+		internal static void RemovePluginDetailsElement(String name, String key, bool register = false)
 		{
 			try
 			{
@@ -449,7 +449,7 @@ namespace PelveVik.Utils
 			string fileName = String.Empty;
 			try
 			{
-				fileName = Global.pluginDataDir + "Plugin_" + GetPlugiDetailsElement(monitorName, "pluginkey") + "_" + (long)(DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds + "_" + Global.pluginFiles[monitorName] + ".txt";
+				fileName = Global.pluginDataDir + "Plugin_" + GetPluginDetailsElement(monitorName, "pluginkey") + "_" + (long)(DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds + "_" + Global.pluginFiles[monitorName] + ".txt";
 
 				if (Global.pluginFiles[monitorName] == 2500)
 				{
@@ -564,7 +564,7 @@ namespace PelveVik.Utils
 
 				foreach (string k in c)
 				{
-					var dirName = GetPlugiDetailsElement(k, "pluginName");
+					var dirName = GetPluginDetailsElement(k, "pluginName");
 					if (!Directory.Exists(Global.pluginfileDir + dirName))
 					{
 						ar.Add(k);
@@ -631,7 +631,7 @@ namespace PelveVik.Utils
 					if (!dirName.Equals("PluginDetails") && !dirName.Equals("PluginsReference"))
 					{
 						pluginCount++;
-						if (File.Exists(dir + "\\" + dirName + ".json") || File.Exists(dir + "\\" + dirName + ".cfg") || !Global.pluginFiles.ContainsKey(dirName) && !GetPlugiDetailsElementReg(dirName, "status").Equals("5") && !GetPlugiDetailsElementReg(dirName, "status").Equals("3"))
+						if (File.Exists(dir + "\\" + dirName + ".json") || File.Exists(dir + "\\" + dirName + ".cfg") || !Global.pluginFiles.ContainsKey(dirName) && !GetPluginDetailsElementReg(dirName, "status").Equals("5") && !GetPluginDetailsElementReg(dirName, "status").Equals("3"))
 						{
 							if (Global.pluginDirLastChange == DateTime.MinValue)
 							{
@@ -1026,9 +1026,9 @@ namespace PelveVik.Utils
 
 				foreach (string monitorName in Global.pluginDetails.Keys)
 				{
-					if (Util.GetPlugiDetailsElement(monitorName, "status").Equals("0"))
+					if (Util.GetPluginDetailsElement(monitorName, "status").Equals("0"))
 					{
-						int pollinterval = int.Parse(Util.GetPlugiDetailsElement(monitorName, "dcinterval"));
+						int pollinterval = int.Parse(Util.GetPluginDetailsElement(monitorName, "dcinterval"));
 						if (pollinterval == 0)
 						{
 							pollinterval = Convert.ToInt32(Global.pollInterval);
