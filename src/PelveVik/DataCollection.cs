@@ -18,7 +18,6 @@ namespace PelveVik
 
         Thread registerThread;
         private int pluginCount;
-        DateTime pluginDirLastChange;
         internal void RunPlugins()
         {
 
@@ -43,7 +42,7 @@ namespace PelveVik
                     {
                         String[] listOfPluginDir = Directory.GetDirectories(Global.pluginfileDir);
                         //Skip default PluginDetails and PluginsReference folder
-                        listOfPluginDir = Array.FindAll(listOfPluginDir, IsDefualt);
+                        listOfPluginDir = Array.FindAll(listOfPluginDir, IsNotDefault);
 
                         if (listOfPluginDir.Length > 0)
                         {
@@ -185,7 +184,7 @@ namespace PelveVik
                     {
                         String[] listOfPluginDir = Directory.GetDirectories(Global.pluginfileDir);
                         //Skip default PluginDetails folder
-                        listOfPluginDir = Array.FindAll(listOfPluginDir, IsDefualt);
+                        listOfPluginDir = Array.FindAll(listOfPluginDir, IsNotDefault);
 
                         if (listOfPluginDir.Length > 0)
                         {
@@ -222,8 +221,8 @@ namespace PelveVik
                                 try
                                 {
                                     pluginCount = Global.pluginFiles.Count;
-                                    String[] listofPluginDir = Directory.GetDirectories(Global.pluginfileDir);
-                                    foreach (String pluginDir in listofPluginDir)
+                                    String[] pluginDirs = Directory.GetDirectories(Global.pluginfileDir);
+                                    foreach (String pluginDir in pluginDirs)
                                     {
                                         try
                                         {
@@ -415,7 +414,7 @@ namespace PelveVik
                                         {
                                             if (Global.pluginFiles.ContainsKey(jobName) && Util.GetPluginDetailsElement(jobName, "status").Equals("0"))
                                             {
-                                                RunPluginandWritetoFile(file, dirName, jobName, instanceTable[jobName] as Hashtable, null);
+                                                RunInstanceAndWriteToFile(file, dirName, jobName, instanceTable[jobName] as Hashtable, null);
                                             }
                                         }
                                         else
@@ -423,7 +422,7 @@ namespace PelveVik
                                     }
                                     else if (Global.pluginFiles.ContainsKey(dirName) && Util.GetPluginDetailsElement(dirName, "status").Equals("0"))
                                     {
-                                        RunPluginandWritetoFile(file, dirName, dirName, null, null);
+                                        RunInstanceAndWriteToFile(file, dirName, dirName, null, null);
                                     }
 
                                 }
@@ -487,7 +486,7 @@ namespace PelveVik
 
         }
 
-        private bool IsDefualt(String dir)
+        private bool IsNotDefault(String dir)
         {
             return !(dir.EndsWith("\\PluginsReference")
                 || dir.EndsWith("\\PluginDetails"));
@@ -513,12 +512,10 @@ namespace PelveVik
                 Util.AddPluginDetails(dirName, instance);
                 String output = PluginUtil.RunPlugin(file, instanceData, int.Parse(Util.GetPluginDetailsElement(instance, "timeout", true)), true);
                 //Check whether registration is empty or not, if empty , add Error to Plugin Details file
-                Object jsonObject;
-                jsonObject = JSONFormatter.Instance.ToObject(output) as Hashtable;
+                Hashtable table = JSONFormatter.Instance.ToObject(output) as Hashtable;
 
-                if (jsonObject != null)
+                if (table != null)
                 {
-                    Hashtable table = jsonObject as Hashtable;
 
 
                     if (table["plugin_version"] != null && !Util.GetPluginDetailsElement(instance, "version", true).Equals(table["plugin_version"].ToString()))
@@ -621,7 +618,7 @@ namespace PelveVik
                 manualEvent.Set();
         }
 
-        private void RunPluginandWritetoFile(String file, String dirName, String instanceName, Hashtable instancedata, ManualResetEvent reset)
+        private void RunInstanceAndWriteToFile(String file, String dirName, String instanceName, Hashtable instancedata, ManualResetEvent reset)
         {
             try
             {
