@@ -120,14 +120,14 @@ namespace PelveVik
             template.AddSchedule(job);
         }
         
-        public void It()
+        public void PrintScheduleDetails()
         {    
             Global.log.PrintHeader(sleeptime+"  "+maxtime);
             foreach (SchedulerQueue template in scheduleQueue)
             { 
                 
                 Global.log.PrintHeader(template.name);
-                template.It();
+                template.PrintScheduleDetails();
              
             }            
         }

@@ -44,7 +44,7 @@ namespace PelveVik
             } 
         } 
         
-        public void It(){
+        public void PrintScheduleDetails(){
              foreach (SchedulerJob job in jobQueue)
             { 
                 job.PrintScheduleDetails();
