@@ -74,10 +74,10 @@ namespace PelveVik
                 pluginDetailsPath = agentInstallDir + "monitoring\\Plugins\\PluginDetails\\PluginDetails.txt";
 				pluginInfoPath = agentInstallDir + "monitoring\\bin\\Pluginbin\\info.config";
                 pluginfilepath = agentInstallDir + "monitoring\\bin\\Pluginbin\\Plugins";
-                string t = RegistryUtil.ReadReg(regKeyName, "AgentLogLevel");
+                string logLevel = RegistryUtil.ReadReg(regKeyName, "AgentLogLevel");
 
                 int level;
-                if (int.TryParse(t, out level) && level >= 3)
+                if (int.TryParse(logLevel, out level) && level >= Constants.debuglevel)
                 {
                     isdebug = true;
                 }

@@ -39,7 +39,7 @@ namespace PelveVik.Utils
                 {
                     //Initialize a Hashtable() object
                     cfgHash = new Dictionary<string, object>();
-                    Dictionary<string, object> tempHast = null;
+                    Dictionary<string, object> sectHash = null;
                     int sectCnt = 0;
                     while ((strLine = reader.ReadLine()) != null)
                     {
@@ -49,15 +49,15 @@ namespace PelveVik.Utils
                         {
                             sectCnt = sectCnt + 1;
                             //Add the previous section into the Hashtable
-                            if ((section != null) && (tempHast != null))
+                            if ((section != null) && (sectHash != null))
                             {
-                                cfgHash[section] = tempHast;
+                                cfgHash[section] = sectHash;
                             }
 
                             //Start new section - we create the second level Hashtable, or go on with the one of a repeated section
                             section = strLine.Trim(new char[] { '[', ']', ' ' });
                             Console.WriteLine(section);
-                            tempHast = cfgHash.ContainsKey(section) ? cfgHash[section] as Dictionary<string, object> : new Dictionary<string, object>();
+                            sectHash = cfgHash.ContainsKey(section) ? cfgHash[section] as Dictionary<string, object> : new Dictionary<string, object>();
 
                         }
                         else if (strLine.Contains("="))
@@ -65,7 +65,7 @@ namespace PelveVik.Utils
 
                             //Get the Key and Value and add them to the Final Hashtable 
                             string[] parameters = strLine.Split(new char[] { '=' }, 2);
-                            if (tempHast != null)
+                            if (sectHash != null)
                             {
                                 string key = parameters[0];
                                 string value = parameters[1];
@@ -73,20 +73,20 @@ namespace PelveVik.Utils
                                 {
                                     value = value.Trim(new char[] { '\"' });
                                     Console.WriteLine(value);
-                                    tempHast[key] = value;
+                                    sectHash[key] = value;
                                 }
                                 else
                                 {
-                                    tempHast[key] = value;
+                                    sectHash[key] = value;
                                 }
                             }
                         }
                     }
 
                     //Add the last section into the Hashtable
-                    if ((section != null) && (tempHast != null))
+                    if ((section != null) && (sectHash != null))
                     {
-                        cfgHash[section] = tempHast;
+                        cfgHash[section] = sectHash;
                     }
 
                 }

@@ -28,23 +28,23 @@ namespace PelveVik.Utils
         {
             String value = null;
 
-            RegistryKey readKey = Registry.LocalMachine;
+            RegistryKey localKey = Registry.LocalMachine;
             try
             {
-                RegistryKey Readkey = readKey.OpenSubKey(key);
-                if (Readkey != null)
+                RegistryKey readKey = localKey.OpenSubKey(key);
+                if (readKey != null)
                 {
-                    if (Readkey.GetValue(valueName) != null)
+                    if (readKey.GetValue(valueName) != null)
                     {
-                        value = Readkey.GetValue(valueName).ToString();
+                        value = readKey.GetValue(valueName).ToString();
                     }
                     else
                     {
                         value = null;
                     }
 
-                    Readkey.Close();
                     readKey.Close();
+                    localKey.Close();
                 }
                 else
                 {
@@ -101,26 +101,26 @@ namespace PelveVik.Utils
 
         public static String ReadRegwithDoubleCheck(String key, String keyExtension, String valueName)
         {
-            Version maxServiceCount = new Version(0, 0);
+            Version maxVersion = new Version(0, 0);
             String value = null;
 
-            RegistryKey readKey = Registry.LocalMachine;
+            RegistryKey localKey = Registry.LocalMachine;
             try
             {
-                RegistryKey Readkey = readKey.OpenSubKey(key);
-                if (Readkey != null)
+                RegistryKey readKey = localKey.OpenSubKey(key);
+                if (readKey != null)
                 {
-                    foreach (string tempKey in Readkey.GetSubKeyNames())
+                    foreach (string tempKey in readKey.GetSubKeyNames())
                     {
                         Version version;
-                        if(Version.TryParse(tempKey, out version) && maxServiceCount < version)
-                            maxServiceCount = version;
+                        if(Version.TryParse(tempKey, out version) && maxVersion < version)
+                            maxVersion = version;
                     }
-                    String finalKey = key + @"\" + maxServiceCount +@"\"+ keyExtension +@"\";
+                    String finalKey = key + @"\" + maxVersion +@"\"+ keyExtension +@"\";
                     value = ReadReg(finalKey, valueName);
 
-                    Readkey.Close();
                     readKey.Close();
+                    localKey.Close();
                 }
                 else
                 {

@@ -132,11 +132,11 @@ namespace PelveVik.Utils
                     catch (Exception) { Global.log.PrintText("PluginError - No Units for plugins " + pluginPath, register); }       
 
                     Dictionary<string, object> finalresult = new Dictionary<string, object>(3);
-                    Dictionary<String, Object> d = null;
+                    Dictionary<String, Object> data = null;
 
                     try
                     {
-                        d = datatype.InvokeMember("DataCollect", System.Reflection.BindingFlags.InvokeMethod, null, classobject, null) as Dictionary<string, object>;
+                        data = datatype.InvokeMember("DataCollect", System.Reflection.BindingFlags.InvokeMethod, null, classobject, null) as Dictionary<string, object>;
                     }
                     catch (Exception e)
                     {
@@ -151,20 +151,20 @@ namespace PelveVik.Utils
                             Exmsg = e.Message;
                         }
                         finalresult.Add("msg", Exmsg);
-                        d = new Dictionary<string, object>();
+                        data = new Dictionary<string, object>();
                     }
 
                     if (version != null)
                     {
                         finalresult.Add("version", version);
                     }
-                    if (d != null)
+                    if (data != null)
                     {
-                        finalresult.Add("data", d);
+                        finalresult.Add("data", data);
                     }
                     else {
-                        d = new Dictionary<string, object>();
-                        finalresult.Add("data", d);
+                        data = new Dictionary<string, object>();
+                        finalresult.Add("data", data);
                     }
                     if (units != null)
                     {

@@ -819,7 +819,7 @@ namespace PelveVik.Utils
 									if (!key.StartsWith("encrypted_") && !key.StartsWith("encrypted."))
 									{
 										isEncryptedData = true;
-										var encValue = AES.Encrypt(dicConfigHash[key] as string, Global.seckey, "SHA256");
+										var encValue = AES.Encrypt(dicConfigHash[key] as string, Global.seckey, Constants.cryptographicHash.sha256);
 										if (!string.IsNullOrEmpty(encValue))
 										{
 											temp.Add("encrypted." + key, encValue);
@@ -836,11 +836,11 @@ namespace PelveVik.Utils
 									{
 										isEncryptedData = true;
 										temp.Add(key, dicConfigHash[key]);
-										var decValue = AES.Decrypt(dicConfigHash[key] as string, Global.seckey, "MD5");
+										var decValue = AES.Decrypt(dicConfigHash[key] as string, Global.seckey, Constants.cryptographicHash.md5);
 										if (!string.IsNullOrEmpty(decValue))
 										{
 											var tempKey = key.Replace("encrypted_", "");
-											var encValue = AES.Encrypt(decValue, Global.seckey, "SHA256");
+											var encValue = AES.Encrypt(decValue, Global.seckey, Constants.cryptographicHash.sha256);
 											if (!string.IsNullOrEmpty(encValue))
 											{
 												if (temp.ContainsKey(key))
@@ -864,7 +864,7 @@ namespace PelveVik.Utils
 									else
 									{
 										temp.Add(key, dicConfigHash[key]);
-										conf.Add(key.Replace("encrypted.", ""), AES.Decrypt(dicConfigHash[key] as string, Global.seckey, "SHA256"));
+										conf.Add(key.Replace("encrypted.", ""), AES.Decrypt(dicConfigHash[key] as string, Global.seckey, Constants.cryptographicHash.sha256));
 									}
 
 								}
@@ -1076,16 +1076,16 @@ namespace PelveVik.Utils
 					process.StartInfo.RedirectStandardOutput = true;
 
 					process.Start();
-					if (!process.WaitForExit((int)Global.scripttimeout * 1000))
+					if (!process.WaitForExit(Global.scripttimeout * 1000))
 					{
 						KillProcessTree(process);
 					}
-					string operation1 = process.StandardOutput.ReadToEnd();
+					string version = process.StandardOutput.ReadToEnd();
 					string error = process.StandardError.ReadToEnd();
-					if (error.Length == 0 && operation1.Length > 0)
+					if (error.Length == 0 && version.Length > 0)
 					{
 						pythonPath = "path";
-						Global.log.PrintText("GetPythonPath python version " + operation1, false);
+						Global.log.PrintText("GetPythonPath python version " + version, false);
 					}
 					else
 					{
