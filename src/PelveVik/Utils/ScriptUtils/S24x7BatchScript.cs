@@ -47,7 +47,6 @@ namespace PelveVik.Utils.ScriptUtils
             try
             {
                 bool isTimeOut = false;
-                Hashtable jsonobj = new Hashtable();
 
                 batProcess.StartInfo.FileName = pluginPath;
                 batProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(pluginPath);
@@ -76,7 +75,7 @@ namespace PelveVik.Utils.ScriptUtils
                 {
                     // While batch Execution got some error
                     Global.log.PrintText("BatchScript RunPlugin error for " + pluginPath + " is " + error, register);
-                    jsonobj = new Hashtable();
+                    Hashtable jsonobj = new Hashtable();
                     jsonobj.Add("msg", "Execution Error :: " + error);
                     output = JSONFormatter.Instance.ToJSON(jsonobj);
 

@@ -47,7 +47,6 @@ namespace PelveVik.Utils.ScriptUtils
             {
                 bool isTimeOut = false;
                 bool pathFromShebang = false;
-                Hashtable jsonobj = new Hashtable();
                 string shebang = File.ReadAllLines(pluginPath)[0];
                 if (shebang.Length > 1)
                 {
@@ -79,7 +78,7 @@ namespace PelveVik.Utils.ScriptUtils
                     else
                     {
                         pythonPath = string.Empty;
-                        Global.pythonPath = PelveVik.Utils.Util.GetPythonPath();
+                        Global.pythonPath = Util.GetPythonPath();
                         if(string.IsNullOrEmpty(Global.pythonPath))
                         {
                             Global.pythonPath = "temp";
@@ -129,7 +128,7 @@ namespace PelveVik.Utils.ScriptUtils
 					{
 						// Error Occur while PythonScript Execution
 						Global.log.PrintText("PythonScript RunPlugin error for " + pluginPath + " is " + error, register);
-						jsonobj            = new Hashtable();
+						Hashtable jsonobj = new Hashtable();
 						jsonobj.Add("msg", "Execution Error :: " + error);
 						output   = JSONFormatter.Instance.ToJSON(jsonobj);
 					}
